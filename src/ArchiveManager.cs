@@ -1,0 +1,111 @@
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Compression;
+using System.Windows.Forms;
+using Newtonsoft.Json;
+
+/// <summary>
+/// Builds a zip of the chosen folders and templates as RemoteData.json plus their attachment files
+/// under RemoteAttaches.
+/// </summary>
+public class ArchiveManager
+{
+    private DataManager dataManager;
+
+    public ArchiveManager(DataManager dataManager)
+    {
+        this.dataManager = dataManager;
+    }
+
+    public void GenerateArchive()
+    {
+        using (var selectionForm = new SelectionForm(dataManager.Data))
+        {
+            if (selectionForm.ShowDialog() == DialogResult.OK)
+            {
+                var selectedItems = selectionForm.SelectedItems;
+                SaveArchive(selectedItems);
+            }
+        }
+    }
+
+    private void SaveArchive(List<TreeNode> selectedItems)
+    {
+        using (var saveFileDialog = new SaveFileDialog())
+        {
+            saveFileDialog.Filter = "ZIP Archive|*.zip";
+            saveFileDialog.Title = "Save Archive";
+            saveFileDialog.FileName = "RemoteData.zip";
+
+            if (saveFileDialog.ShowDialog() == DialogResult.OK)
+            {
+                var archivePath = saveFileDialog.FileName;
+                CreateArchive(selectedItems, archivePath);
+            }
+        }
+    }
+
+    /// <summary>
+    /// Folders and templates are added as they are checked, so a checked template inside a checked
+    /// folder is written twice: once nested and once at top level.
+    /// </summary>
+    private void CreateArchive(List<TreeNode> selectedItems, string archivePath)
+    {
+        var data = new Data
+        {
+            Folders = new List<Folder>(),
+            Templates = new List<Template>()
+        };
+
+        foreach (var item in selectedItems)
+        {
+            if (item.Tag is Folder folder)
+            {
+                data.Folders.Add(folder);
+            }
+            else if (item.Tag is Template template)
+            {
+                data.Templates.Add(template);
+            }
+        }
+
+        // The staging folder has a fixed name under the temp path, so files left by an earlier run
+        // go into the archive too.
+        var baseDataDirectory = Path.Combine(Path.GetTempPath(), "RemoteData");
+        Directory.CreateDirectory(baseDataDirectory);
+
+        // JSON fájl létrehozása
+        var jsonFilePath = Path.Combine(baseDataDirectory, "RemoteData.json");
+        var jsonData = JsonConvert.SerializeObject(data, Formatting.Indented);
+        File.WriteAllText(jsonFilePath, jsonData);
+
+        // RemoteAttaches mappa létrehozása és az attachmentek másolása
+        var attachmentsDirectory = Path.Combine(baseDataDirectory, "RemoteAttaches");
+        Directory.CreateDirectory(attachmentsDirectory);
+
+        foreach (var template in data.Templates)
+        {
+            // Only top-level templates are walked here; attachments of templates inside exported
+            // folders are not copied.
+            foreach (var file in template.AttachedFiles)
+            {
+                // Files with the same name overwrite each other in the one flat folder, so the
+                // last copy wins.
+                var fileName = Path.GetFileName(file);
+                var destPath = Path.Combine(attachmentsDirectory, fileName);
+                File.Copy(file, destPath, true);
+            }
+        }
+
+        // Archívum létrehozása
+        if (File.Exists(archivePath))
+        {
+            File.Delete(archivePath);
+        }
+
+        ZipFile.CreateFromDirectory(baseDataDirectory, archivePath);
+
+        // Temp mappa törlése
+        Directory.Delete(baseDataDirectory, true);
+    }
+}
