@@ -39,7 +39,7 @@ public class FolderManager
         return newFolder;
     }
 
-    private Folder FindFolder(IEnumerable<Folder> folders, string name)
+    internal static Folder FindFolder(IEnumerable<Folder> folders, string name)
     {
         foreach (var folder in folders)
         {

@@ -289,9 +289,9 @@ namespace EasyPaste
 
             // A single template is deleted without confirmation. A single folder, or any group of
             // two or more items, needs a Yes from the user.
-            if (nodesToRemove.Count == 1 && nodesToRemove[0].Tag is Folder folderToRemove)
+            if (nodesToRemove.Count == 1 && nodesToRemove[0].Tag is Folder singleFolder)
             {
-                confirmDeletion = MessageBox.Show(string.Format(LanguageManager.GetString("ConfirmDeleteFolderMessage"), folderToRemove.Name), LanguageManager.GetString("ConfirmDeleteTitle"), MessageBoxButtons.YesNo, MessageBoxIcon.Warning) == DialogResult.Yes;
+                confirmDeletion = MessageBox.Show(string.Format(LanguageManager.GetString("ConfirmDeleteFolderMessage"), singleFolder.Name), LanguageManager.GetString("ConfirmDeleteTitle"), MessageBoxButtons.YesNo, MessageBoxIcon.Warning) == DialogResult.Yes;
             }
             else if (nodesToRemove.Count > 1)
             {

@@ -29,6 +29,7 @@ namespace EasyPaste
     public Form2(Form1 form1)
         {
             InitializeComponent();
+            ApplyLanguage();
             mainForm = form1;
             InitializeTreeViewEvents();
             treeView2.DoubleClick += TreeView2_DoubleClick;
