@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
+using System.Linq;
 using System.Windows.Forms;
 using Newtonsoft.Json;
 
@@ -83,17 +84,17 @@ public class ArchiveManager
         var attachmentsDirectory = Path.Combine(baseDataDirectory, "RemoteAttaches");
         Directory.CreateDirectory(attachmentsDirectory);
 
-        foreach (var template in data.Templates)
+        foreach (var template in data.Templates.Concat(data.Folders.SelectMany(f => f.Templates)))
         {
-            // Only top-level templates are walked here; attachments of templates inside exported
-            // folders are not copied.
+            // Top-level templates and those of the exported folders are walked, as the network
+            // database downloads them.
             foreach (var file in template.AttachedFiles)
             {
                 // Files with the same name overwrite each other in the one flat folder, so the
                 // last copy wins.
                 var fileName = Path.GetFileName(file);
                 var destPath = Path.Combine(attachmentsDirectory, fileName);
-                File.Copy(file, destPath, true);
+                File.Copy(Path.Combine(Application.StartupPath, "Attaches", file), destPath, true);
             }
         }
 

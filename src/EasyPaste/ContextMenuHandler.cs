@@ -481,9 +481,9 @@ namespace EasyPaste
             treeView.Nodes.Add(copiedTemplateNode);
         }
         /// <summary>
-        /// Sources are always resolved under RemoteAttaches, whatever tree the template came from.
-        /// Files that are missing are skipped silently, so the result can have fewer entries than
-        /// the input.
+        /// Sources are resolved under RemoteAttaches first, then under Attaches, where a local
+        /// template's files already lie and are shared with the copy. Files missing from both are
+        /// skipped silently, so the result can have fewer entries than the input.
         /// </summary>
         private List<string> CopyAttachments(List<string> attachedFiles)
         {
@@ -508,6 +508,10 @@ namespace EasyPaste
                 {
                     File.Copy(sourcePath, destinationPath, true);
                     copiedAttachments.Add(fileName);
+                }
+                else if (File.Exists(Path.Combine(localAttachesPath, attachedFile)))
+                {
+                    copiedAttachments.Add(attachedFile);
                 }
             }
 

@@ -188,7 +188,7 @@ namespace EasyPaste
 
                         Data remoteDataObject = JsonConvert.DeserializeObject<Data>(remoteData);
                         List<string> attachedFiles = remoteDataObject.Folders
-                            .SelectMany(f => f.Templates)
+                            .SelectMany(f => f.Templates).Concat(remoteDataObject.Templates)
                             .SelectMany(t => t.AttachedFiles)
                             .Distinct()
                             .ToList();
@@ -253,7 +253,7 @@ namespace EasyPaste
 
                 Data remoteDataObject = JsonConvert.DeserializeObject<Data>(remoteData);
                 List<string> attachedFiles = remoteDataObject.Folders
-                    .SelectMany(f => f.Templates)
+                    .SelectMany(f => f.Templates).Concat(remoteDataObject.Templates)
                     .SelectMany(t => t.AttachedFiles)
                     .Distinct()
                     .ToList();
@@ -299,7 +299,7 @@ namespace EasyPaste
                 string remoteData = File.ReadAllText(remoteDataFileName);
                 Data remoteDataObject = JsonConvert.DeserializeObject<Data>(remoteData);
                 List<string> attachedFiles = remoteDataObject.Folders
-                    .SelectMany(f => f.Templates)
+                    .SelectMany(f => f.Templates).Concat(remoteDataObject.Templates)
                     .SelectMany(t => t.AttachedFiles)
                     .Distinct()
                     .ToList();

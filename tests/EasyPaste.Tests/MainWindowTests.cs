@@ -201,20 +201,24 @@ namespace EasyPaste.Tests
         {
             Ui.Run(() =>
             {
+                Directory.CreateDirectory(Path.Combine(Ui.AppDir, "Attaches"));
                 Directory.CreateDirectory(Path.Combine(Ui.AppDir, "RemoteAttaches"));
+                File.WriteAllText(Path.Combine(Ui.AppDir, "Attaches", "local.txt"), "local");
                 File.WriteAllText(Path.Combine(Ui.AppDir, "RemoteAttaches", "price.txt"), "price");
                 var form = Ui.NewMainForm();
+                ClickMenu(form, "NewTemplate");
+                Tree(form).SelectedNode = Tree(form).Nodes[0];
+                ((Template)Tree(form).Nodes[0].Tag).AttachedFiles.Add("local.txt");
+                ClickMenu(form, "CreateCopy");
+                Assert.Equal(new[] { "New Template", "New Template - копия" }, Tree(form).Nodes.Cast<TreeNode>().Select(n => n.Text));
+                Assert.Equal(new[] { "local.txt" }, SavedData().Templates[1].AttachedFiles);
+
                 LoadRemoteData(form, new Data { Folders = new List<Folder>(), Templates = new List<Template> { new Template { Name = "Offer", Content = "text", AttachedFiles = { "price.txt" } } } });
                 Tree(form).SelectedNode = Tree(form).Nodes[0].Nodes[0];
                 Ui.Call(Ui.Get<ContextMenuHandler>(form, "contextMenuHandler"), "CreateLocalCopyMenuItem_Click", null, EventArgs.Empty);
-                var copy = (Template)Tree(form).Nodes[1].Tag;
-                Assert.Equal("Offer", copy.Name);
-                Assert.True(File.Exists(Path.Combine(Ui.AppDir, "Attaches", "price.txt")));
-
-                Tree(form).SelectedNode = Tree(form).Nodes[1];
-                ClickMenu(form, "CreateCopy");
-                Assert.Equal(new[] { "RemoteData", "Offer", "Offer - копия" }, Tree(form).Nodes.Cast<TreeNode>().Select(n => n.Text));
-                Assert.Equal(new[] { "price.txt" }, SavedData().Templates[1].AttachedFiles);
+                Assert.Equal("Offer", Tree(form).Nodes[3].Text);
+                Assert.Equal(new[] { "price.txt" }, SavedData().Templates[2].AttachedFiles);
+                Assert.Equal("price", File.ReadAllText(Path.Combine(Ui.AppDir, "Attaches", "price.txt")));
             });
         }
 

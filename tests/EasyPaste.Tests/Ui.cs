@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -21,8 +22,27 @@ namespace EasyPaste.Tests
         public static readonly string AppDir = Application.StartupPath;
 
         /// <summary>
-        /// Runs the body on a new STA thread with a Windows Forms context, after removing what an
-        /// earlier test left in the program's folder.
+        /// Mono's Windows Forms context posts to the thread that first made it, so every test runs
+        /// on this one STA thread, as the program runs on one.
+        /// </summary>
+        private static readonly BlockingCollection<Action> uiQueue = StartUiThread();
+
+        private static BlockingCollection<Action> StartUiThread()
+        {
+            var queue = new BlockingCollection<Action>();
+            var thread = new Thread(() =>
+            {
+                SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+                foreach (var work in queue.GetConsumingEnumerable()) work();
+            }) { IsBackground = true };
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            return queue;
+        }
+
+        /// <summary>
+        /// Runs the body on the UI thread, after removing what an earlier test left in the
+        /// program's folder.
         /// </summary>
         public static void Run(Action body)
         {
@@ -36,19 +56,18 @@ namespace EasyPaste.Tests
                 if (Directory.Exists(Path.Combine(AppDir, dir))) Directory.Delete(Path.Combine(AppDir, dir), true);
             }
             Exception error = null;
-            var thread = new Thread(() =>
+            var done = new ManualResetEventSlim();
+            uiQueue.Add(() =>
             {
-                SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
                 try { body(); }
                 catch (Exception ex) { error = ex; }
                 finally
                 {
                     foreach (var form in Application.OpenForms.Cast<Form>().ToList()) form.Dispose();
+                    done.Set();
                 }
             });
-            thread.SetApartmentState(ApartmentState.STA);
-            thread.Start();
-            Assert.True(thread.Join(TimeSpan.FromMinutes(2)), "the test hung");
+            Assert.True(done.Wait(TimeSpan.FromMinutes(2)), "the test hung");
             if (error != null) throw new Exception(error.Message, error);
         }
 

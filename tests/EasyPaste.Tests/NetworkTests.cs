@@ -1,0 +1,137 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Windows.Forms;
+using Newtonsoft.Json;
+using Xunit;
+
+namespace EasyPaste.Tests
+{
+    /// <summary>
+    /// The corporate edition's network database and archive, reached behind the licence gate
+    /// through the main window's handlers, as its hidden buttons would.
+    /// </summary>
+    public class NetworkTests
+    {
+        /// <summary>
+        /// A template with an attachment inside a folder, and one at the top level.
+        /// </summary>
+        private static Data TwoTemplates() => new Data
+        {
+            Folders = new List<Folder> { new Folder { Name = "Sales", Templates = { new Template { Name = "Offer", Content = "offer", AttachedFiles = { "offer.txt" } } } } },
+            Templates = new List<Template> { new Template { Name = "Hello", Content = "hello", Index = 1, AttachedFiles = { "hello.txt" } } }
+        };
+
+        private static string NewFolder()
+        {
+            string path = Path.Combine(Path.GetTempPath(), "easypaste-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(path, "RemoteAttaches"));
+            return path;
+        }
+
+        private static List<string> Connect(Form1 form, string handler)
+        {
+            var networkManager = Ui.Get<NetworkManager>(form, "networkManager");
+            return Ui.Answering(() =>
+            {
+                Ui.Call(form, handler, null, EventArgs.Empty);
+                Ui.WaitFor(() => !networkManager.IsConnecting);
+            });
+        }
+
+        private static void AssertRemoteDataArrived(Form1 form)
+        {
+            var remote = form.TreeViewControl.Nodes[0];
+            Assert.Equal("RemoteData", remote.Text);
+            Assert.Equal(new[] { "Sales", "Hello" }, remote.Nodes.Cast<TreeNode>().Select(n => n.Text));
+            Assert.Equal("Offer", remote.Nodes[0].Nodes[0].Text);
+            Assert.Equal("offer", File.ReadAllText(Path.Combine(Ui.AppDir, "RemoteAttaches", "offer.txt")));
+            Assert.Equal("hello", File.ReadAllText(Path.Combine(Ui.AppDir, "RemoteAttaches", "hello.txt")));
+            Assert.Equal("Подключено к базе", Ui.Get<Button>(form, "NetworkDataBase").Text);
+        }
+
+        [Fact]
+        public void SettingsDialogSavesAUncPathAndTheDatabaseButtonConnects()
+        {
+            Ui.Run(() =>
+            {
+                string database = NewFolder();
+                File.WriteAllText(Path.Combine(database, "RemoteData.json"), JsonConvert.SerializeObject(TwoTemplates()));
+                File.WriteAllText(Path.Combine(database, "RemoteAttaches", "offer.txt"), "offer");
+                File.WriteAllText(Path.Combine(database, "RemoteAttaches", "hello.txt"), "hello");
+                string uncPath = @"\\" + database.TrimStart('/').Replace('/', '\\');
+                var form = Ui.NewMainForm();
+                var settings = Ui.Get<ConnectionSettings>(form, "connectionSettings");
+                Ui.Get<NetworkManager>(form, "networkManager").Initialize(settings, Ui.Get<DataManager>(form, "dataManager"), settings.RemoteHotkeys);
+
+                Ui.Answering(Ui.Get<Button>(form, "buttonSettings").PerformClick, onDialog: dialog =>
+                {
+                    dialog.Controls.Find("databasePath", true)[0].Text = uncPath;
+                    dialog.Controls.Find("username", true)[0].Text = "user";
+                    ((Button)dialog.AcceptButton).PerformClick();
+                });
+                var saved = JsonConvert.DeserializeObject<ConnectionSettings>(File.ReadAllText(Path.Combine(Ui.AppDir, "Settings.json")));
+                Assert.Equal(uncPath, saved.DatabasePath);
+                Assert.Equal("user", saved.Username);
+                Assert.False(saved.AutoUpdate);
+
+                var messages = Connect(form, "NetworkDataBase_Click");
+                Assert.Equal(new[] { "База данных и вложения успешно загружены." }, messages);
+                AssertRemoteDataArrived(form);
+            });
+        }
+
+        [Fact]
+        public void TimerRefreshOfAnUnreachableDatabaseStaysDisconnectedAndSilent()
+        {
+            Ui.Run(() =>
+            {
+                var form = Ui.NewMainForm();
+                Ui.Get<ConnectionSettings>(form, "connectionSettings").DatabasePath = @"\\tmp\no-such-database";
+                Assert.Empty(Connect(form, "updateTimer_Tick"));
+                Assert.Equal("Подключиться к базе", Ui.Get<Button>(form, "NetworkDataBase").Text);
+                Assert.Empty(form.TreeViewControl.Nodes);
+            });
+        }
+
+        [Fact]
+        public void ArchiveOfChosenTemplatesServesAsTheNetworkDatabase()
+        {
+            Ui.Run(() =>
+            {
+                File.WriteAllText(Path.Combine(Ui.AppDir, "Data.json"), JsonConvert.SerializeObject(TwoTemplates()));
+                Directory.CreateDirectory(Path.Combine(Ui.AppDir, "Attaches"));
+                File.WriteAllText(Path.Combine(Ui.AppDir, "Attaches", "offer.txt"), "offer");
+                File.WriteAllText(Path.Combine(Ui.AppDir, "Attaches", "hello.txt"), "hello");
+                string database = NewFolder();
+                string archive = Path.Combine(database, "RemoteData.zip");
+                var form = Ui.NewMainForm();
+
+                Ui.Answering(() => Ui.Call(form, "buttonArchive_Click", null, EventArgs.Empty), onDialog: dialog =>
+                {
+                    if (dialog is SelectionForm selection)
+                    {
+                        foreach (TreeNode node in Ui.Get<TreeView>(selection, "treeView").Nodes) node.Checked = true;
+                        Ui.Get<Button>(selection, "okButton").PerformClick();
+                    }
+                    else
+                    {
+                        Ui.ChooseFile(dialog, archive);
+                    }
+                });
+                ZipFile.ExtractToDirectory(archive, database);
+
+                using (var server = new FileServer(database))
+                {
+                    var settings = Ui.Get<ConnectionSettings>(form, "connectionSettings");
+                    settings.DatabasePath = server.Url;
+                    Ui.Get<NetworkManager>(form, "networkManager").Initialize(settings, Ui.Get<DataManager>(form, "dataManager"), settings.RemoteHotkeys);
+                    Connect(form, "NetworkDataBase_Click");
+                }
+                AssertRemoteDataArrived(form);
+            });
+        }
+    }
+}
