@@ -33,6 +33,7 @@ namespace EasyPaste.Tests
             var thread = new Thread(() =>
             {
                 SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+                LanguageManager.SetLanguage("ru");
                 foreach (var work in queue.GetConsumingEnumerable()) work();
             }) { IsBackground = true };
             thread.SetApartmentState(ApartmentState.STA);
