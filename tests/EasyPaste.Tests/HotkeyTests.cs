@@ -45,8 +45,7 @@ namespace EasyPaste.Tests
                 var form = Ui.NewMainForm();
                 var local = AddTemplate(form, "Greeting", "Hello");
                 ChooseHotkey(form, local, 2);
-                var settings = Ui.Get<ConnectionSettings>(form, "connectionSettings");
-                Ui.Get<NetworkManager>(form, "networkManager").Initialize(settings, Ui.Get<DataManager>(form, "dataManager"), settings.RemoteHotkeys);
+                Ui.InitializeNetwork(form);
                 ChooseHotkey(form, form.TreeViewControl.Nodes[0].Nodes[0], 9);
                 Assert.Equal(9, Ui.Get<ComboBox>(form, "comboBoxHotkey").SelectedIndex);
                 Assert.True(Ui.Get<GlobalHotkeyManager>(form, "globalHotkeyManager").IsHotkeyRegistered(Keys.D9));
@@ -55,8 +54,7 @@ namespace EasyPaste.Tests
                 form = Ui.NewMainForm();
                 Assert.Equal("Greeting", Hotkeys(form)[Keys.D2].Name);
                 Assert.True(Ui.Get<GlobalHotkeyManager>(form, "globalHotkeyManager").IsHotkeyRegistered(Keys.D2));
-                settings = Ui.Get<ConnectionSettings>(form, "connectionSettings");
-                Ui.Get<NetworkManager>(form, "networkManager").Initialize(settings, Ui.Get<DataManager>(form, "dataManager"), settings.RemoteHotkeys);
+                Ui.InitializeNetwork(form);
                 Assert.Equal("Remote", Hotkeys(form)[Keys.D9].Name);
                 Assert.Equal(Keys.D9, ((Template)form.TreeViewControl.Nodes[0].Nodes[0].Tag).Hotkey);
             });

@@ -30,7 +30,7 @@ namespace EasyPaste.Tests
         private static void LoadRemoteData(Form1 form, Data remote)
         {
             File.WriteAllText(Path.Combine(Ui.AppDir, "RemoteData.json"), JsonConvert.SerializeObject(remote));
-            Ui.Get<NetworkManager>(form, "networkManager").Initialize(new ConnectionSettings(), Ui.Get<DataManager>(form, "dataManager"), new Dictionary<string, Keys>());
+            Ui.InitializeNetwork(form);
         }
 
         private static void StartProgram()

@@ -24,13 +24,6 @@ namespace EasyPaste.Tests
             Templates = new List<Template> { new Template { Name = "Hello", Content = "hello", Index = 1, AttachedFiles = { "hello.txt" } } }
         };
 
-        private static string NewFolder()
-        {
-            string path = Path.Combine(Path.GetTempPath(), "easypaste-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(Path.Combine(path, "RemoteAttaches"));
-            return path;
-        }
-
         private static List<string> Connect(Form1 form, string handler)
         {
             var networkManager = Ui.Get<NetworkManager>(form, "networkManager");
@@ -57,14 +50,14 @@ namespace EasyPaste.Tests
         {
             Ui.Run(() =>
             {
-                string database = NewFolder();
+                string database = Ui.NewTempFolder();
+                Directory.CreateDirectory(Path.Combine(database, "RemoteAttaches"));
                 File.WriteAllText(Path.Combine(database, "RemoteData.json"), JsonConvert.SerializeObject(TwoTemplates()));
                 File.WriteAllText(Path.Combine(database, "RemoteAttaches", "offer.txt"), "offer");
                 File.WriteAllText(Path.Combine(database, "RemoteAttaches", "hello.txt"), "hello");
                 string uncPath = @"\\" + database.TrimStart('/').Replace('/', '\\');
                 var form = Ui.NewMainForm();
-                var settings = Ui.Get<ConnectionSettings>(form, "connectionSettings");
-                Ui.Get<NetworkManager>(form, "networkManager").Initialize(settings, Ui.Get<DataManager>(form, "dataManager"), settings.RemoteHotkeys);
+                Ui.InitializeNetwork(form);
 
                 Ui.Answering(Ui.Get<Button>(form, "buttonSettings").PerformClick, onDialog: dialog =>
                 {
@@ -105,7 +98,7 @@ namespace EasyPaste.Tests
                 Directory.CreateDirectory(Path.Combine(Ui.AppDir, "Attaches"));
                 File.WriteAllText(Path.Combine(Ui.AppDir, "Attaches", "offer.txt"), "offer");
                 File.WriteAllText(Path.Combine(Ui.AppDir, "Attaches", "hello.txt"), "hello");
-                string database = NewFolder();
+                string database = Ui.NewTempFolder();
                 string archive = Path.Combine(database, "RemoteData.zip");
                 var form = Ui.NewMainForm();
 
@@ -125,9 +118,8 @@ namespace EasyPaste.Tests
 
                 using (var server = new FileServer(database))
                 {
-                    var settings = Ui.Get<ConnectionSettings>(form, "connectionSettings");
-                    settings.DatabasePath = server.Url;
-                    Ui.Get<NetworkManager>(form, "networkManager").Initialize(settings, Ui.Get<DataManager>(form, "dataManager"), settings.RemoteHotkeys);
+                    Ui.Get<ConnectionSettings>(form, "connectionSettings").DatabasePath = server.Url;
+                    Ui.InitializeNetwork(form);
                     Connect(form, "NetworkDataBase_Click");
                 }
                 AssertRemoteDataArrived(form);

@@ -99,6 +99,23 @@ namespace EasyPaste.Tests
         }
 
         /// <summary>
+        /// Loads the RemoteData branch and connects as the main window does at start in the
+        /// corporate edition, with the window's own settings.
+        /// </summary>
+        public static void InitializeNetwork(Form1 form)
+        {
+            var settings = Get<ConnectionSettings>(form, "connectionSettings");
+            Get<NetworkManager>(form, "networkManager").Initialize(settings, Get<DataManager>(form, "dataManager"), settings.RemoteHotkeys);
+        }
+
+        public static string NewTempFolder()
+        {
+            string path = Path.Combine(Path.GetTempPath(), "easypaste-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(path);
+            return path;
+        }
+
+        /// <summary>
         /// Runs the action and answers the windows that open meanwhile: each message box with the
         /// given answer, every other window through onDialog (a modal one is closed without it).
         /// Windows are handled after the timer's tick, so that a message box may open from there.

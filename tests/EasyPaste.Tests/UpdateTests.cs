@@ -16,13 +16,6 @@ namespace EasyPaste.Tests
     /// </summary>
     public class UpdateTests
     {
-        private static string NewFolder()
-        {
-            string path = Path.Combine(Path.GetTempPath(), "easypaste-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(path);
-            return path;
-        }
-
         private static string Run(string file, string arguments)
         {
             var process = Process.Start(new ProcessStartInfo(file, arguments) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
@@ -45,7 +38,7 @@ namespace EasyPaste.Tests
 
         private static List<string> CheckForUpdates(string version, string contentType = "text/plain")
         {
-            string site = NewFolder();
+            string site = Ui.NewTempFolder();
             File.WriteAllText(Path.Combine(site, "version.txt"), version);
             using (var server = new FileServer(site, contentType))
             {
@@ -53,7 +46,7 @@ namespace EasyPaste.Tests
                 var form = Ui.NewMainForm();
                 return Ui.Answering(() =>
                 {
-                    var check = (Task)Ui.Call(Ui.Get<UpdateManager>(form, "updateManager"), "CheckForUpdates", true);
+                    var check = Ui.Get<UpdateManager>(form, "updateManager").CheckForUpdates(true);
                     Ui.WaitFor(() => check.IsCompleted);
                 });
             }
@@ -84,7 +77,7 @@ namespace EasyPaste.Tests
         public void AutomaticUpdateInstallsTheNewVersionWhichCleansUp()
         {
             foreach (var path in Ui.Get<string[]>(typeof(LicenseManager), "trialFilePaths")) File.Delete(path);
-            string app = NewFolder(), site = NewFolder();
+            string app = Ui.NewTempFolder(), site = Ui.NewTempFolder();
             foreach (var file in Directory.GetFiles(Ui.AppDir).Where(f => !Path.GetFileName(f).StartsWith("xunit")))
             {
                 File.Copy(file, Path.Combine(app, Path.GetFileName(file)));
@@ -124,8 +117,8 @@ namespace EasyPaste.Tests
         [Fact]
         public void OldVersionIsMovedAsideAndTheNewOneStarted()
         {
-            string app = NewFolder();
-            string backup = Path.Combine(NewFolder(), "EasyPaste.old");
+            string app = Ui.NewTempFolder();
+            string backup = Path.Combine(Ui.NewTempFolder(), "EasyPaste.old");
             File.Copy(Path.Combine(Ui.AppDir, "EasyPaste.exe"), Path.Combine(app, "EasyPaste.exe"));
             File.WriteAllText(Path.Combine(app, "EasyPaste.exe.tmp"), "#!/bin/sh\necho started > \"$(dirname \"$0\")/started\"\n");
             Run("chmod", "+x " + Path.Combine(app, "EasyPaste.exe.tmp"));
