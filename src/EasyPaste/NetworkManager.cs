@@ -79,6 +79,12 @@ namespace EasyPaste
                 UseDefaultCredentials = true
             };
 
+            if (!connectionSettings.UseDomainAuth && !string.IsNullOrEmpty(connectionSettings.Username))
+            {
+                handler.UseDefaultCredentials = false;
+                handler.Credentials = new NetworkCredential(connectionSettings.Username, connectionSettings.Password);
+            }
+
             if (connectionSettings.ProxyEnabled && !string.IsNullOrEmpty(connectionSettings.ProxyAddress))
             {
                 var proxy = new WebProxy
@@ -177,9 +183,8 @@ namespace EasyPaste
                 {
                     if (await IsRemoteDataUpdated(httpClient, settings, remoteDataFileName))
                     {
-                        Uri remoteDataUri = new Uri(new Uri(settings.DatabasePath), "RemoteData.json");
+                        Uri remoteDataUri = GetRemoteUri(settings.DatabasePath, "RemoteData.json");
                         string remoteData = await httpClient.GetStringAsync(remoteDataUri);
-                        await Task.Run(() => File.WriteAllText(remoteDataFileName, remoteData));
 
                         if (!Directory.Exists(remoteAttachesPath))
                         {
@@ -192,6 +197,8 @@ namespace EasyPaste
                             .SelectMany(t => t.AttachedFiles)
                             .Distinct()
                             .ToList();
+                        // Saved only once it reads as data, so a bad file never replaces the cached one.
+                        await Task.Run(() => File.WriteAllText(remoteDataFileName, remoteData));
 
                         progressBar.Maximum = attachedFiles.Count;
                         progressBar.Value = 0;
@@ -204,7 +211,7 @@ namespace EasyPaste
                                 progressBar.Value++;
                                 continue;
                             }
-                            Uri attachFileUri = new Uri(new Uri(settings.DatabasePath), "RemoteAttaches/" + attachFileName);
+                            Uri attachFileUri = GetRemoteUri(settings.DatabasePath, "RemoteAttaches/" + attachFileName);
                             byte[] attachData = await httpClient.GetByteArrayAsync(attachFileUri);
                             await Task.Run(() => File.WriteAllBytes(localAttachFilePath, attachData));
                             progressBar.Value++;
@@ -225,9 +232,9 @@ namespace EasyPaste
 
             try
             {
-                WebClient ftpClient = new WebClient();
+                using WebClient ftpClient = new WebClient();
 
-                if (!string.IsNullOrEmpty(settings.ProxyAddress))
+                if (settings.ProxyEnabled && !string.IsNullOrEmpty(settings.ProxyAddress))
                 {
                     ftpClient.Proxy = new WebProxy(settings.ProxyAddress);
                 }
@@ -237,8 +244,8 @@ namespace EasyPaste
                     ftpClient.Credentials = new NetworkCredential(settings.Username, settings.Password);
                 }
 
-                Uri remoteDataUri = new Uri(new Uri(settings.DatabasePath), "RemoteData.json");
-                ftpClient.DownloadFile(remoteDataUri, remoteDataFileName);
+                Uri remoteDataUri = GetRemoteUri(settings.DatabasePath, "RemoteData.json");
+                byte[] remoteDataBytes = ftpClient.DownloadData(remoteDataUri);
 
                 if (!Directory.Exists(remoteAttachesPath))
                 {
@@ -246,7 +253,7 @@ namespace EasyPaste
                 }
 
                 string remoteData;
-                using (StreamReader reader = new StreamReader(remoteDataFileName))
+                using (StreamReader reader = new StreamReader(new MemoryStream(remoteDataBytes)))
                 {
                     remoteData = await reader.ReadToEndAsync();
                 }
@@ -257,6 +264,7 @@ namespace EasyPaste
                     .SelectMany(t => t.AttachedFiles)
                     .Distinct()
                     .ToList();
+                File.WriteAllBytes(remoteDataFileName, remoteDataBytes);
 
                 progressBar.Maximum = attachedFiles.Count;
                 progressBar.Value = 0;
@@ -269,7 +277,7 @@ namespace EasyPaste
                         progressBar.Value++;
                         continue;
                     }
-                    Uri attachFileUri = new Uri(new Uri(settings.DatabasePath), "RemoteAttaches/" + attachFileName);
+                    Uri attachFileUri = GetRemoteUri(settings.DatabasePath, "RemoteAttaches/" + attachFileName);
 
                     ftpClient.DownloadFile(attachFileUri, localAttachFilePath);
                     progressBar.Value++;
@@ -289,20 +297,20 @@ namespace EasyPaste
             try
             {
                 string remoteDataPath = Path.Combine(settings.DatabasePath.TrimEnd('\\') + "\\RemoteData.json");
-                File.Copy(remoteDataPath, remoteDataFileName, true);
 
                 if (!Directory.Exists(remoteAttachesPath))
                 {
                     Directory.CreateDirectory(remoteAttachesPath);
                 }
 
-                string remoteData = File.ReadAllText(remoteDataFileName);
+                string remoteData = File.ReadAllText(remoteDataPath);
                 Data remoteDataObject = JsonConvert.DeserializeObject<Data>(remoteData);
                 List<string> attachedFiles = remoteDataObject.Folders
                     .SelectMany(f => f.Templates).Concat(remoteDataObject.Templates)
                     .SelectMany(t => t.AttachedFiles)
                     .Distinct()
                     .ToList();
+                File.Copy(remoteDataPath, remoteDataFileName, true);
 
                 progressBar.Maximum = attachedFiles.Count;
                 progressBar.Value = 0;
@@ -325,6 +333,14 @@ namespace EasyPaste
             }
         }
 
+        /// <summary>
+        /// The database path names a folder, with or without its trailing slash.
+        /// </summary>
+        private static Uri GetRemoteUri(string databasePath, string fileName)
+        {
+            return new Uri(new Uri(databasePath.TrimEnd('/') + "/"), fileName);
+        }
+
         private static string GetAttachLocalPath(string attachesPath, string attachFileName)
         {
             if (string.IsNullOrEmpty(attachFileName))
@@ -340,7 +356,7 @@ namespace EasyPaste
             switch (uriType)
             {
                 case UriType.Http:
-                    Uri remoteDataUri = new Uri(new Uri(settings.DatabasePath), "RemoteData.json");
+                    Uri remoteDataUri = GetRemoteUri(settings.DatabasePath, "RemoteData.json");
                     HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Head, remoteDataUri);
                     HttpResponseMessage response = await httpClient.SendAsync(request);
                     if (response.IsSuccessStatusCode)
@@ -357,10 +373,10 @@ namespace EasyPaste
                     }
                     break;
                 case UriType.Ftp:
-                    Uri ftpUri = new Uri(new Uri(settings.DatabasePath), "RemoteData.json");
+                    Uri ftpUri = GetRemoteUri(settings.DatabasePath, "RemoteData.json");
                     FtpWebRequest ftpRequest = (FtpWebRequest)WebRequest.Create(ftpUri);
                     ftpRequest.Method = WebRequestMethods.Ftp.GetDateTimestamp;
-                    if (!string.IsNullOrEmpty(settings.ProxyAddress))
+                    if (settings.ProxyEnabled && !string.IsNullOrEmpty(settings.ProxyAddress))
                     {
                         ftpRequest.Proxy = new WebProxy(settings.ProxyAddress);
                     }
@@ -406,6 +422,12 @@ namespace EasyPaste
                     TreeNode existingNode = treeView1.Nodes.Cast<TreeNode>().FirstOrDefault(n => n.Text == "RemoteData");
                     if (existingNode != null)
                     {
+                        // The old branch's templates give up their hotkeys to the new objects below.
+                        foreach (var saved in savedHotkeys)
+                        {
+                            if (FindNodeByFullPath(existingNode.Nodes, saved.Key)?.Tag is Template stale && hotkeys.TryGetValue(saved.Value, out Template held) && held == stale)
+                                hotkeys.Remove(saved.Value);
+                        }
                         treeView1.Nodes.Remove(existingNode);
                     }
 

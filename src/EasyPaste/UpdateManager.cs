@@ -153,6 +153,12 @@ namespace EasyPaste
             string targetDir = Application.StartupPath;
             CopyAll(new DirectoryInfo(tempDir), new DirectoryInfo(targetDir));
 
+            // Every other file of the package also lies beside its old copy as .tmp until the program has ended.
+            string otherMoves = string.Concat(Directory.GetFiles(tempDir, "*", SearchOption.AllDirectories)
+                .Select(file => targetDir + file.Substring(tempDir.Length))
+                .Where(file => file != Path.Combine(targetDir, "EasyPaste.exe"))
+                .Select(file => $" & move /y \"{file}.tmp\" \"{file}\""));
+
             Directory.Delete(tempDir, true);
 
             string updatedExePath = Path.Combine(targetDir, "EasyPaste.exe.tmp");
@@ -161,7 +167,7 @@ namespace EasyPaste
             ProcessStartInfo processStartInfo = new ProcessStartInfo()
             {
                 FileName = "cmd.exe",
-                Arguments = $"/C timeout 5 & move /y \"{targetDir}\\EasyPaste.exe\" \"{backupExePath}\" & move /y \"{updatedExePath}\" \"{targetDir}\\EasyPaste.exe\" & start \"\" \"{targetDir}\\EasyPaste.exe\"",
+                Arguments = $"/C timeout 5 & move /y \"{targetDir}\\EasyPaste.exe\" \"{backupExePath}\" & move /y \"{updatedExePath}\" \"{targetDir}\\EasyPaste.exe\"{otherMoves} & start \"\" \"{targetDir}\\EasyPaste.exe\"",
                 UseShellExecute = false,
                 CreateNoWindow = true
             };

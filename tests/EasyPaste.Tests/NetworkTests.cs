@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Net;
 using System.Windows.Forms;
 using Newtonsoft.Json;
 using Xunit;
@@ -72,6 +73,39 @@ namespace EasyPaste.Tests
 
                 var messages = Connect(form, "NetworkDataBase_Click");
                 Assert.Equal(new[] { "База данных и вложения успешно загружены." }, messages);
+                AssertRemoteDataArrived(form);
+            });
+        }
+
+        [Fact]
+        public void HttpDatabaseFolderWithCredentialsKeepsTheCachedDataWhenItsDataIsBad()
+        {
+            Ui.Run(() =>
+            {
+                string site = Ui.NewTempFolder(), database = Path.Combine(site, "db");
+                Directory.CreateDirectory(Path.Combine(database, "RemoteAttaches"));
+                File.WriteAllText(Path.Combine(database, "RemoteData.json"), "{ not json");
+                File.WriteAllText(Path.Combine(database, "RemoteAttaches", "offer.txt"), "offer");
+                File.WriteAllText(Path.Combine(database, "RemoteAttaches", "hello.txt"), "hello");
+                string cached = JsonConvert.SerializeObject(TwoTemplates());
+                File.WriteAllText(Path.Combine(Ui.AppDir, "RemoteData.json"), cached);
+                var form = Ui.NewMainForm();
+                Ui.InitializeNetwork(form);
+                using (var server = new FileServer(site, credential: new NetworkCredential("user", "secret")))
+                {
+                    var settings = Ui.Get<ConnectionSettings>(form, "connectionSettings");
+                    settings.DatabasePath = server.Url + "db";
+                    settings.Username = "user";
+                    settings.Password = "secret";
+
+                    Assert.StartsWith("Ошибка загрузки базы данных: ", Connect(form, "NetworkDataBase_Click").Single());
+                    Assert.Equal(cached, File.ReadAllText(Path.Combine(Ui.AppDir, "RemoteData.json")));
+                    Assert.Equal(new[] { "Sales", "Hello" }, form.TreeViewControl.Nodes[0].Nodes.Cast<TreeNode>().Select(n => n.Text));
+                    Assert.Equal("Подключиться к базе", Ui.Get<Button>(form, "NetworkDataBase").Text);
+
+                    File.WriteAllText(Path.Combine(database, "RemoteData.json"), cached);
+                    Assert.Equal(new[] { "База данных и вложения успешно загружены." }, Connect(form, "NetworkDataBase_Click"));
+                }
                 AssertRemoteDataArrived(form);
             });
         }

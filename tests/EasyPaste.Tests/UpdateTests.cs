@@ -86,6 +86,7 @@ namespace EasyPaste.Tests
             using (var zip = ZipFile.Open(Path.Combine(site, "update.zip"), ZipArchiveMode.Create))
             {
                 zip.CreateEntryFromFile(Path.Combine(Ui.AppDir, "EasyPaste.exe"), "EasyPaste.exe");
+                using (var notes = new StreamWriter(zip.CreateEntry("notes.txt").Open())) notes.Write("new notes");
             }
             using (var server = new FileServer(site))
             {
@@ -112,6 +113,7 @@ namespace EasyPaste.Tests
             }
             Assert.True(File.Exists(Path.Combine(app, "EasyPaste.exe")));
             Assert.Empty(Directory.GetFiles(app, "*.tmp"));
+            Assert.Equal("new notes", File.ReadAllText(Path.Combine(app, "notes.txt")));
         }
 
         [Fact]
