@@ -47,8 +47,8 @@ public class ArchiveManager
     }
 
     /// <summary>
-    /// Folders and templates are added as they are checked, so a checked template inside a checked
-    /// folder is written twice: once nested and once at top level.
+    /// Folders and templates are added as they are checked, except those inside a checked folder,
+    /// which the folder already holds.
     /// </summary>
     private void CreateArchive(List<TreeNode> selectedItems, string archivePath)
     {
@@ -60,6 +60,10 @@ public class ArchiveManager
 
         foreach (var item in selectedItems)
         {
+            var parent = item.Parent;
+            while (parent != null && !parent.Checked) parent = parent.Parent;
+            if (parent != null) continue;
+
             if (item.Tag is Folder folder)
             {
                 data.Folders.Add(folder);
@@ -71,8 +75,12 @@ public class ArchiveManager
         }
 
         // The staging folder has a fixed name under the temp path, so files left by an earlier run
-        // go into the archive too.
+        // are removed first.
         var baseDataDirectory = Path.Combine(Path.GetTempPath(), "RemoteData");
+        if (Directory.Exists(baseDataDirectory))
+        {
+            Directory.Delete(baseDataDirectory, true);
+        }
         Directory.CreateDirectory(baseDataDirectory);
 
         // JSON fájl létrehozása
@@ -84,10 +92,11 @@ public class ArchiveManager
         var attachmentsDirectory = Path.Combine(baseDataDirectory, "RemoteAttaches");
         Directory.CreateDirectory(attachmentsDirectory);
 
-        foreach (var template in data.Templates.Concat(data.Folders.SelectMany(f => f.Templates)))
+        IEnumerable<Template> TemplatesOf(Folder folder) => folder.Templates.Concat(folder.SubFolders.SelectMany(TemplatesOf));
+        foreach (var template in data.Templates.Concat(data.Folders.SelectMany(TemplatesOf)))
         {
-            // Top-level templates and those of the exported folders are walked, as the network
-            // database downloads them.
+            // Top-level templates and those of the exported folders and their subfolders are
+            // walked.
             foreach (var file in template.AttachedFiles)
             {
                 // Files with the same name overwrite each other in the one flat folder, so the

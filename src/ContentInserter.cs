@@ -57,12 +57,12 @@ public class ContentInserter
                 currentForm.Invoke(new Action(() =>
                 {
                     WinAPI.PasteClipboardToWindow(targetWindow);
-                    isInsertingContent = false;
+                    isInsertingContent = template.AttachedFiles.Count > 0;
                 }));
             });
 
             // Files go in a second paste 800 ms later, after the text paste at 200 ms; the flag is
-            // reset early by the text paste.
+            // reset only by this paste.
             if (template.AttachedFiles.Count > 0)
             {
                 Task.Delay(800).ContinueWith(t =>
@@ -124,9 +124,7 @@ public class ContentInserter
     {
         foreach (TreeNode node in nodes)
         {
-            // Matches by Hotkey, not by reference, so templates sharing a hotkey all resolve to
-            // the first one found.
-            if (node.Tag is Template t && t.Hotkey == template.Hotkey)
+            if (node.Tag == template)
             {
                 return node;
             }

@@ -93,17 +93,24 @@ namespace EasyPaste
                 else
                 {
                     // Every other item needs a node under the cursor. "CreateLocalCopy" also needs
-                    // that node to sit inside RemoteData.
-                    item.Visible = isNodeClicked && (item.Text != LanguageManager.GetString("CreateLocalCopy") || IsNodeInRemoteData(hitTestInfo.Node));
+                    // that node to sit inside RemoteData, and "CreateCopy" needs it outside.
+                    item.Visible = isNodeClicked && (item.Text != LanguageManager.GetString("CreateLocalCopy") || IsNodeInRemoteData(hitTestInfo.Node))
+                        && (item.Text != LanguageManager.GetString("CreateCopy") || !IsNodeInRemoteData(hitTestInfo.Node));
                 }
             }
 
             // Aktualizacja sposobu edytowania szablonów w zależności od kliknięcia na puste miejsce w TreeView
             if (!isNodeClicked)
             {
-                // A click on empty space clears the selection, so later create actions go to the
-                // root.
+                // A click on empty space clears the selection, and the list that Delete works on,
+                // so later create actions go to the root.
                 treeView.SelectedNode = null;
+                foreach (var node in selectedNodes)
+                {
+                    node.BackColor = treeView.BackColor;
+                    node.ForeColor = treeView.ForeColor;
+                }
+                selectedNodes.Clear();
                 mainForm.DisableTemplateEditing();
             }
         }
@@ -195,10 +202,8 @@ namespace EasyPaste
         {
             var parentNode = treeView.SelectedNode;
 
-            // Creation is blocked when the node or its direct parent has a Tag whose text is
-            // "RemoteData". Deeper nodes are not covered by this check. Deletion instead walks
-            // every ancestor by node text.
-            if (parentNode?.Tag?.ToString() == "RemoteData" || parentNode?.Parent?.Tag?.ToString() == "RemoteData")
+            // Creation is blocked when the node or any ancestor is RemoteData, as for deletion.
+            if (IsNodeInRemoteData(parentNode))
             {
                 MessageBox.Show(LanguageManager.GetString("AddToRemoteDataErrorMessage"), LanguageManager.GetString("OperationNotAllowed"), MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 return;
@@ -209,12 +214,10 @@ namespace EasyPaste
             var parentFolder = (parentNode?.Tag as Folder)?.Name;
             var newFolder = folderManager.AddNewFolder(parentFolder);
             // The index is the position the node is about to take: for example, with 3 existing
-            // children the new folder gets 3.
-            newFolder.Index = parentNode?.Nodes.Count ?? treeView.Nodes.Count;
+            // children the new folder gets 3. With a template selected it goes to the root.
+            newFolder.Index = parentNode?.Tag is Folder ? parentNode.Nodes.Count : treeView.Nodes.Count;
 
             var newFolderNode = new TreeNode(newFolder.Name) { Tag = newFolder, ImageIndex = 0, SelectedImageIndex = 0 };
-            // If a template is selected, the new folder's index was taken from the template's
-            // child count, but the node is still placed at the root.
             if (parentNode != null && parentNode.Tag is Folder)
             {
                 parentNode.Nodes.Add(newFolderNode);
@@ -231,7 +234,7 @@ namespace EasyPaste
         {
             var selectedNode = treeView.SelectedNode;
 
-            if (selectedNode?.Tag?.ToString() == "RemoteData" || selectedNode?.Parent?.Tag?.ToString() == "RemoteData")
+            if (IsNodeInRemoteData(selectedNode))
             {
                 MessageBox.Show(LanguageManager.GetString("AddToRemoteDataErrorMessage"), LanguageManager.GetString("OperationNotAllowed"), MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 return;
@@ -408,7 +411,7 @@ namespace EasyPaste
                 Templates = new List<Template>()
             };
 
-            CopyFolderContents(remoteFolder, localFolder);
+            CopyFolderContents(remoteFolder, localFolder, true);
             dataManager.Data.Folders.Add(localFolder);
             dataManager.SaveData();
             // The tree node is added only after the data is saved, so a failed save leaves the
@@ -422,7 +425,7 @@ namespace EasyPaste
                 Name = remoteTemplate.Name,
                 Content = remoteTemplate.Content,
                 RtfContent = remoteTemplate.RtfContent,
-                AttachedFiles = CopyAttachments(remoteTemplate.AttachedFiles),
+                AttachedFiles = CopyAttachments(remoteTemplate.AttachedFiles, true),
                 Hotkey = Keys.None
             };
 
@@ -451,7 +454,7 @@ namespace EasyPaste
                 Templates = new List<Template>()
             };
 
-            CopyFolderContents(folder, copiedFolder);
+            CopyFolderContents(folder, copiedFolder, false);
             dataManager.Data.Folders.Add(copiedFolder);
             dataManager.SaveData();
             AddFolderToTreeView(copiedFolder, treeView.Nodes);
@@ -464,7 +467,7 @@ namespace EasyPaste
                 Name = template.Name + LanguageManager.GetString("CopySuffix"),
                 Content = template.Content,
                 RtfContent = template.RtfContent,
-                AttachedFiles = CopyAttachments(template.AttachedFiles),
+                AttachedFiles = CopyAttachments(template.AttachedFiles, false),
                 Hotkey = Keys.None
             };
 
@@ -481,11 +484,11 @@ namespace EasyPaste
             treeView.Nodes.Add(copiedTemplateNode);
         }
         /// <summary>
-        /// Sources are resolved under RemoteAttaches first, then under Attaches, where a local
-        /// template's files already lie and are shared with the copy. Files missing from both are
-        /// skipped silently, so the result can have fewer entries than the input.
+        /// A remote template's files are copied from RemoteAttaches; a local template's files already
+        /// lie in Attaches and are shared with the copy. Missing files are skipped silently, so the
+        /// result can have fewer entries than the input.
         /// </summary>
-        private List<string> CopyAttachments(List<string> attachedFiles)
+        private List<string> CopyAttachments(List<string> attachedFiles, bool fromRemote)
         {
             List<string> copiedAttachments = new List<string>();
             string remoteAttachesPath = Path.Combine(Application.StartupPath, "RemoteAttaches");
@@ -504,12 +507,12 @@ namespace EasyPaste
                 string destinationPath = Path.Combine(localAttachesPath, fileName);
                 string sourcePath = Path.Combine(remoteAttachesPath, attachedFile);
 
-                if (File.Exists(sourcePath))
+                if (fromRemote && File.Exists(sourcePath))
                 {
                     File.Copy(sourcePath, destinationPath, true);
                     copiedAttachments.Add(fileName);
                 }
-                else if (File.Exists(Path.Combine(localAttachesPath, attachedFile)))
+                else if (!fromRemote && File.Exists(Path.Combine(localAttachesPath, attachedFile)))
                 {
                     copiedAttachments.Add(attachedFile);
                 }
@@ -522,7 +525,7 @@ namespace EasyPaste
         /// Rebuilds the tree recursively, subfolders first and then templates, making new objects
         /// so the copy shares no lists with the source.
         /// </summary>
-        private void CopyFolderContents(Folder remoteFolder, Folder localFolder)
+        private void CopyFolderContents(Folder remoteFolder, Folder localFolder, bool fromRemote)
         {
             foreach (var subFolder in remoteFolder.SubFolders)
             {
@@ -534,7 +537,7 @@ namespace EasyPaste
                 };
 
                 localFolder.SubFolders.Add(localSubFolder);
-                CopyFolderContents(subFolder, localSubFolder);
+                CopyFolderContents(subFolder, localSubFolder, fromRemote);
             }
 
             foreach (var template in remoteFolder.Templates)
@@ -544,7 +547,7 @@ namespace EasyPaste
                     Name = template.Name,
                     Content = template.Content,
                     RtfContent = template.RtfContent,
-                    AttachedFiles = CopyAttachments(template.AttachedFiles),
+                    AttachedFiles = CopyAttachments(template.AttachedFiles, fromRemote),
                     Hotkey = Keys.None
                 };
 

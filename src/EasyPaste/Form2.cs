@@ -54,6 +54,7 @@ namespace EasyPaste
 
         private void InitializeTreeViewEvents()
         {
+            treeView2.AllowDrop = true;
             treeView2.ItemDrag += treeView2_ItemDrag;
             treeView2.DragEnter += treeView2_DragEnter;
             treeView2.DragDrop += treeView2_DragDrop;
@@ -367,8 +368,10 @@ namespace EasyPaste
                 TreeNode targetNode = ((TreeView)sender).GetNodeAt(targetPoint);
                 TreeNode draggedNode = (TreeNode)e.Data.GetData(typeof(TreeNode));
 
-                // Dropping a node onto itself does nothing.
-                if (!draggedNode.Equals(targetNode))
+                // Dropping a node onto itself or into its own subtree does nothing.
+                TreeNode ancestor = targetNode;
+                while (ancestor != null && !draggedNode.Equals(ancestor)) ancestor = ancestor.Parent;
+                if (ancestor == null)
                 {
                     // The node is detached first and a clone is inserted, so the original object
                     // never sits in two places.

@@ -117,12 +117,15 @@ namespace EasyPaste
                         };
                         tooltipForm.Controls.Add(tooltipTreeView);
 
-                        // A new MouseLeave handler is added on every enter, and each one closes
-                        // only the popup it was created with.
-                        itemPanel.MouseLeave += (leaveSender, leaveE) => 
+                        // Each enter adds a MouseLeave handler that closes only the popup it was
+                        // created with, then removes itself.
+                        EventHandler closePopup = null;
+                        closePopup = (leaveSender, leaveE) => 
                         { 
                             tooltipForm.Close(); 
+                            itemPanel.MouseLeave -= closePopup;
                         };
+                        itemPanel.MouseLeave += closePopup;
 
                         tooltipForm.Show();
                     };

@@ -24,6 +24,7 @@ namespace EasyPaste
             helpForm.Icon = IconFromImage(Resources.Clipboard);
             helpForm.StartPosition = FormStartPosition.CenterParent;
             helpForm.ShowDialog();
+            helpForm.Dispose();
         }
 
         /// <summary>

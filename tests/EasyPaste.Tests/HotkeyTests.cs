@@ -122,8 +122,17 @@ namespace EasyPaste.Tests
                 Assert.Equal("Bye", Clipboard.GetText());
                 Assert.True(quick.IsDisposed);
 
+                form.TreeViewControl.SelectedNode = null;
+                Ui.Call(form, "newFolderMenuItem_Click", null, EventArgs.Empty);
+                form.TreeViewControl.SelectedNode = form.TreeViewControl.Nodes[2];
+                Ui.Call(form, "newFolderMenuItem_Click", null, EventArgs.Empty);
                 Ui.SendHotkey(form, Keys.D1);
                 quick = Application.OpenForms.OfType<Form2>().Single();
+                tree = Ui.Get<TreeView>(quick, "treeView2");
+                var folder = tree.Nodes[2];
+                var into = tree.PointToScreen(new System.Drawing.Point(folder.Nodes[0].Bounds.X + 2, folder.Nodes[0].Bounds.Y + 2));
+                Ui.Call(quick, "treeView2_DragDrop", tree, new DragEventArgs(new DataObject(folder), 0, into.X, into.Y, DragDropEffects.Move, DragDropEffects.Move));
+                Assert.Same(folder, tree.Nodes[2]);
                 Ui.Get<Button>(quick, "button1").PerformClick();
                 Assert.Empty(Application.OpenForms.OfType<Form2>());
             });

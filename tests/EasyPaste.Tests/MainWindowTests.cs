@@ -137,12 +137,16 @@ namespace EasyPaste.Tests
                 Assert.Single(SavedData().Folders[0].Templates);
                 Assert.Empty(SavedData().Templates);
 
-                LoadRemoteData(form, new Data { Folders = new List<Folder>(), Templates = new List<Template> { new Template { Name = "Remote" } } });
-                Tree(form).SelectedNode = Tree(form).Nodes.Cast<TreeNode>().First(n => n.Text == "RemoteData");
-                var messages = Ui.Answering(() => ClickMenu(form, "NewFolder"));
-                Assert.Equal(new[] { "Нельзя добавлять элементы в RemoteData." }, messages);
+                LoadRemoteData(form, new Data { Folders = new List<Folder> { new Folder { Name = "Sales", Templates = { new Template { Name = "Offer" } } } }, Templates = new List<Template>() });
+                var remote = Tree(form).Nodes.Cast<TreeNode>().First(n => n.Text == "RemoteData");
+                foreach (var node in new[] { remote, remote.Nodes[0].Nodes[0] })
+                {
+                    Tree(form).SelectedNode = node;
+                    var messages = Ui.Answering(() => ClickMenu(form, "NewFolder"));
+                    Assert.Equal(new[] { "Нельзя добавлять элементы в RemoteData." }, messages);
+                }
                 Assert.Single(SavedData().Folders);
-                Assert.Single(Tree(form).SelectedNode.Nodes);
+                Assert.Single(remote.Nodes);
             });
         }
 
@@ -188,6 +192,12 @@ namespace EasyPaste.Tests
                 Assert.Empty(SavedData().Folders);
                 Assert.True(Ui.Get<Button>(form, "buttonTrash").Enabled);
 
+                Tree(form).SelectedNode = null;
+                Tree(form).SelectedNode = Tree(form).Nodes[0];
+                Ui.Call(Tree(form), "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 5, Tree(form).Height - 5, 0));
+                Ui.Call(Tree(form), "OnKeyDown", new KeyEventArgs(Keys.Delete));
+                Assert.Single(Tree(form).Nodes);
+
                 LoadRemoteData(form, new Data { Folders = new List<Folder>(), Templates = new List<Template> { new Template { Name = "Remote" } } });
                 Tree(form).SelectedNode = Tree(form).Nodes[0].Nodes[0];
                 messages = Ui.Answering(() => ClickMenu(form, "Delete"));
@@ -205,6 +215,7 @@ namespace EasyPaste.Tests
                 Directory.CreateDirectory(Path.Combine(Ui.AppDir, "RemoteAttaches"));
                 File.WriteAllText(Path.Combine(Ui.AppDir, "Attaches", "local.txt"), "local");
                 File.WriteAllText(Path.Combine(Ui.AppDir, "RemoteAttaches", "price.txt"), "price");
+                File.WriteAllText(Path.Combine(Ui.AppDir, "RemoteAttaches", "local.txt"), "remote");
                 var form = Ui.NewMainForm();
                 ClickMenu(form, "NewTemplate");
                 Tree(form).SelectedNode = Tree(form).Nodes[0];
@@ -212,6 +223,7 @@ namespace EasyPaste.Tests
                 ClickMenu(form, "CreateCopy");
                 Assert.Equal(new[] { "New Template", "New Template - копия" }, Tree(form).Nodes.Cast<TreeNode>().Select(n => n.Text));
                 Assert.Equal(new[] { "local.txt" }, SavedData().Templates[1].AttachedFiles);
+                Assert.Equal("local", File.ReadAllText(Path.Combine(Ui.AppDir, "Attaches", "local.txt")));
 
                 LoadRemoteData(form, new Data { Folders = new List<Folder>(), Templates = new List<Template> { new Template { Name = "Offer", Content = "text", AttachedFiles = { "price.txt" } } } });
                 Tree(form).SelectedNode = Tree(form).Nodes[0].Nodes[0];

@@ -128,8 +128,11 @@ namespace EasyPaste.Tests
         {
             Ui.Run(() =>
             {
-                File.WriteAllText(Path.Combine(Ui.AppDir, "Data.json"), JsonConvert.SerializeObject(TwoTemplates()));
+                var data = TwoTemplates();
+                data.Folders[0].SubFolders.Add(new Folder { Name = "Old", Templates = { new Template { Name = "Old offer", AttachedFiles = { "old.txt" } } } });
+                File.WriteAllText(Path.Combine(Ui.AppDir, "Data.json"), JsonConvert.SerializeObject(data));
                 Directory.CreateDirectory(Path.Combine(Ui.AppDir, "Attaches"));
+                File.WriteAllText(Path.Combine(Ui.AppDir, "Attaches", "old.txt"), "old");
                 File.WriteAllText(Path.Combine(Ui.AppDir, "Attaches", "offer.txt"), "offer");
                 File.WriteAllText(Path.Combine(Ui.AppDir, "Attaches", "hello.txt"), "hello");
                 string database = Ui.NewTempFolder();
@@ -140,7 +143,9 @@ namespace EasyPaste.Tests
                 {
                     if (dialog is SelectionForm selection)
                     {
-                        foreach (TreeNode node in Ui.Get<TreeView>(selection, "treeView").Nodes) node.Checked = true;
+                        var tree = Ui.Get<TreeView>(selection, "treeView");
+                        foreach (TreeNode node in tree.Nodes) node.Checked = true;
+                        tree.Nodes[0].Nodes[1].Checked = true;
                         Ui.Get<Button>(selection, "okButton").PerformClick();
                     }
                     else
@@ -149,6 +154,7 @@ namespace EasyPaste.Tests
                     }
                 });
                 ZipFile.ExtractToDirectory(archive, database);
+                Assert.Equal("old", File.ReadAllText(Path.Combine(database, "RemoteAttaches", "old.txt")));
 
                 using (var server = new FileServer(database))
                 {
