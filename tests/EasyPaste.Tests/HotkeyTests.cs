@@ -135,6 +135,16 @@ namespace EasyPaste.Tests
                 Assert.Same(folder, tree.Nodes[2]);
                 Ui.Get<Button>(quick, "button1").PerformClick();
                 Assert.Empty(Application.OpenForms.OfType<Form2>());
+
+                Ui.SendHotkey(form, Keys.D1);
+                quick = Application.OpenForms.OfType<Form2>().Single();
+                tree = Ui.Get<TreeView>(quick, "treeView2");
+                folder = tree.Nodes[2];
+                var from = tree.PointToScreen(new System.Drawing.Point(tree.Nodes[1].Bounds.X + 5, tree.Nodes[1].Bounds.Y + 5));
+                into = tree.PointToScreen(new System.Drawing.Point(folder.Bounds.X + 5, folder.Bounds.Y + 5));
+                System.Diagnostics.Process.Start("xdotool", $"mousemove {from.X} {from.Y} sleep 0.3 mousedown 1 sleep 0.2 mousemove {from.X + 10} {from.Y + 3} sleep 0.3 mousemove {into.X} {into.Y} sleep 0.3 mousemove {into.X + 1} {into.Y} sleep 0.3 mouseup 1");
+                Ui.WaitFor(() => quick.IsDisposed);
+                Assert.Equal("Other", folder.Nodes.Cast<TreeNode>().Last().Text);
             });
         }
     }
