@@ -42,7 +42,7 @@ namespace EasyPaste
             {
                 try
                 {
-                    Uri versionUri = new Uri(new Uri(updateUrl), "version.txt");
+                    Uri versionUri = new Uri(new Uri(updateUrl.TrimEnd('/') + "/"), "version.txt");
                     var request = new HttpRequestMessage(HttpMethod.Get, versionUri);
                     request.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("text/plain"));
 
@@ -122,7 +122,7 @@ namespace EasyPaste
         {
             try
             {
-                Uri updateUri = new Uri(new Uri(updateUrl), "update.zip");
+                Uri updateUri = new Uri(new Uri(updateUrl.TrimEnd('/') + "/"), "update.zip");
                 string updateFilePath = Path.Combine(Path.GetTempPath(), "update.zip");
                 var response = await client.GetAsync(updateUri);
                 response.EnsureSuccessStatusCode();

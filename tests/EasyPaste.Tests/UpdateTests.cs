@@ -39,10 +39,11 @@ namespace EasyPaste.Tests
         private static List<string> CheckForUpdates(string version, string contentType = "text/plain")
         {
             string site = Ui.NewTempFolder();
-            File.WriteAllText(Path.Combine(site, "version.txt"), version);
+            Directory.CreateDirectory(Path.Combine(site, "updates"));
+            File.WriteAllText(Path.Combine(site, "updates", "version.txt"), version);
             using (var server = new FileServer(site, contentType))
             {
-                File.WriteAllText(Path.Combine(Ui.AppDir, "Settings.json"), "{\"UpdateUrl\":\"" + server.Url + "\"}");
+                File.WriteAllText(Path.Combine(Ui.AppDir, "Settings.json"), "{\"UpdateUrl\":\"" + server.Url + "updates\"}");
                 var form = Ui.NewMainForm();
                 return Ui.Answering(() =>
                 {
