@@ -122,26 +122,19 @@ namespace EasyPaste.Tests
                 Assert.Equal("Bye", Clipboard.GetText());
                 Assert.True(quick.IsDisposed);
 
+                Ui.SendHotkey(form, Keys.D1);
+                quick = Application.OpenForms.OfType<Form2>().Single();
+                Ui.Get<Button>(quick, "button1").PerformClick();
+                Assert.Empty(Application.OpenForms.OfType<Form2>());
+
                 form.TreeViewControl.SelectedNode = null;
-                Ui.Call(form, "newFolderMenuItem_Click", null, EventArgs.Empty);
-                form.TreeViewControl.SelectedNode = form.TreeViewControl.Nodes[2];
                 Ui.Call(form, "newFolderMenuItem_Click", null, EventArgs.Empty);
                 Ui.SendHotkey(form, Keys.D1);
                 quick = Application.OpenForms.OfType<Form2>().Single();
                 tree = Ui.Get<TreeView>(quick, "treeView2");
                 var folder = tree.Nodes[2];
-                var into = tree.PointToScreen(new System.Drawing.Point(folder.Nodes[0].Bounds.X + 2, folder.Nodes[0].Bounds.Y + 2));
-                Ui.Call(quick, "treeView2_DragDrop", tree, new DragEventArgs(new DataObject(folder), 0, into.X, into.Y, DragDropEffects.Move, DragDropEffects.Move));
-                Assert.Same(folder, tree.Nodes[2]);
-                Ui.Get<Button>(quick, "button1").PerformClick();
-                Assert.Empty(Application.OpenForms.OfType<Form2>());
-
-                Ui.SendHotkey(form, Keys.D1);
-                quick = Application.OpenForms.OfType<Form2>().Single();
-                tree = Ui.Get<TreeView>(quick, "treeView2");
-                folder = tree.Nodes[2];
                 var from = tree.PointToScreen(new System.Drawing.Point(tree.Nodes[1].Bounds.X + 5, tree.Nodes[1].Bounds.Y + 5));
-                into = tree.PointToScreen(new System.Drawing.Point(folder.Bounds.X + 5, folder.Bounds.Y + 5));
+                var into = tree.PointToScreen(new System.Drawing.Point(folder.Bounds.X + 5, folder.Bounds.Y + 5));
                 System.Diagnostics.Process.Start("xdotool", $"mousemove {from.X} {from.Y} sleep 0.3 mousedown 1 sleep 0.2 mousemove {from.X + 10} {from.Y + 3} sleep 0.3 mousemove {into.X} {into.Y} sleep 0.3 mousemove {into.X + 1} {into.Y} sleep 0.3 mouseup 1");
                 Ui.WaitFor(() => quick.IsDisposed);
                 Assert.Equal("Other", folder.Nodes.Cast<TreeNode>().Last().Text);

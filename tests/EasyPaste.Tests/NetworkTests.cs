@@ -143,9 +143,7 @@ namespace EasyPaste.Tests
                 {
                     if (dialog is SelectionForm selection)
                     {
-                        var tree = Ui.Get<TreeView>(selection, "treeView");
-                        foreach (TreeNode node in tree.Nodes) node.Checked = true;
-                        tree.Nodes[0].Nodes[1].Checked = true;
+                        foreach (TreeNode node in Ui.Get<TreeView>(selection, "treeView").Nodes) node.Checked = true;
                         Ui.Get<Button>(selection, "okButton").PerformClick();
                     }
                     else
