@@ -8,7 +8,6 @@ using System.Net.Http.Headers;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Newtonsoft.Json;
-using Image = System.Drawing.Image;
 
 namespace EasyPaste
 {
@@ -147,7 +146,7 @@ namespace EasyPaste
             else
             {
                 NetworkDataBase.Text = isConnected ? "Подключено к базе" : "Подключиться к базе";
-                NetworkDataBase.Image = (Image)(isConnected ? Properties.Resources.connect : Properties.Resources.disconnect);
+                NetworkDataBase.Image = isConnected ? Properties.Resources.connect : Properties.Resources.disconnect;
                 NetworkDataBase.Refresh();
             }
         }
