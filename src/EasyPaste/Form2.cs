@@ -317,16 +317,15 @@ namespace EasyPaste
                             Clipboard.SetFileDropList(fileCollection);
                             WinAPI.SetForegroundWindow(foregroundWindow);
                             
-                            // 0x0002 marks a key release. End then Home move the caret before
-                            // Ctrl+V pastes the files.
+                            // End then Home move the caret before Ctrl+V pastes the files.
                             WinAPI.keybd_event((byte)Keys.End, 0, 0, UIntPtr.Zero);
-                            WinAPI.keybd_event((byte)Keys.End, 0, 0x0002, UIntPtr.Zero);
+                            WinAPI.keybd_event((byte)Keys.End, 0, WinAPI.KEYEVENTF_KEYUP, UIntPtr.Zero);
                             WinAPI.keybd_event((byte)Keys.Home, 0, 0, UIntPtr.Zero);
-                            WinAPI.keybd_event((byte)Keys.Home, 0, 0x0002, UIntPtr.Zero);
+                            WinAPI.keybd_event((byte)Keys.Home, 0, WinAPI.KEYEVENTF_KEYUP, UIntPtr.Zero);
                             WinAPI.keybd_event((byte)Keys.ControlKey, 0, 0, UIntPtr.Zero);
                             WinAPI.keybd_event((byte)Keys.V, 0, 0, UIntPtr.Zero);
-                            WinAPI.keybd_event((byte)Keys.V, 0, 0x0002, UIntPtr.Zero);
-                            WinAPI.keybd_event((byte)Keys.ControlKey, 0, 0x0002, UIntPtr.Zero);
+                            WinAPI.keybd_event((byte)Keys.V, 0, WinAPI.KEYEVENTF_KEYUP, UIntPtr.Zero);
+                            WinAPI.keybd_event((byte)Keys.ControlKey, 0, WinAPI.KEYEVENTF_KEYUP, UIntPtr.Zero);
                             
                             Close();
                         }));

@@ -10,7 +10,7 @@ namespace EasyPaste
     /// </summary>
     public static class WinAPI
     {
-        private const uint KEYEVENTF_KEYUP = 0x0002;
+        public const uint KEYEVENTF_KEYUP = 0x0002;
 
         [DllImport("user32.dll")]
         public static extern IntPtr GetForegroundWindow();

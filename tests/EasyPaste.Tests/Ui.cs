@@ -190,7 +190,7 @@ namespace EasyPaste.Tests
         /// </summary>
         public static void SendHotkey(Form1 form, Keys key)
         {
-            var message = Message.Create(form.Handle, 0x0312, (IntPtr)(int)key, (IntPtr)(((int)key << 16) | 0x0002));
+            var message = Message.Create(form.Handle, GlobalHotkeyManager.WM_HOTKEY, (IntPtr)(int)key, (IntPtr)(((int)key << 16) | 0x0002));
             HoldControl(true);
             try { Call(form, "WndProc", message); }
             finally { HoldControl(false); }
