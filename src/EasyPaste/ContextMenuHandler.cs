@@ -211,8 +211,8 @@ namespace EasyPaste
 
             // With no folder selected the parent name is null, which AddNewFolder receives for a
             // root-level folder.
-            var parentFolder = (parentNode?.Tag as Folder)?.Name;
-            var newFolder = folderManager.AddNewFolder(parentFolder);
+            var parentFolderName = (parentNode?.Tag as Folder)?.Name;
+            var newFolder = folderManager.AddNewFolder(parentFolderName);
             // The index is the position the node is about to take: for example, with 3 existing
             // children the new folder gets 3. With a template selected it goes to the root.
             newFolder.Index = parentNode?.Tag is Folder ? parentNode.Nodes.Count : treeView.Nodes.Count;
@@ -525,9 +525,9 @@ namespace EasyPaste
         /// Rebuilds the tree recursively, subfolders first and then templates, making new objects
         /// so the copy shares no lists with the source.
         /// </summary>
-        private void CopyFolderContents(Folder remoteFolder, Folder localFolder, bool fromRemote)
+        private void CopyFolderContents(Folder sourceFolder, Folder localFolder, bool fromRemote)
         {
-            foreach (var subFolder in remoteFolder.SubFolders)
+            foreach (var subFolder in sourceFolder.SubFolders)
             {
                 Folder localSubFolder = new Folder
                 {
@@ -540,7 +540,7 @@ namespace EasyPaste
                 CopyFolderContents(subFolder, localSubFolder, fromRemote);
             }
 
-            foreach (var template in remoteFolder.Templates)
+            foreach (var template in sourceFolder.Templates)
             {
                 Template localTemplate = new Template
                 {

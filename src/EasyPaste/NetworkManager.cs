@@ -470,20 +470,20 @@ namespace EasyPaste
             }
         }
 
-        private void ApplyHotkeysToNodes(TreeNodeCollection nodes, Dictionary<string, Keys> hotkeys)
+        private void ApplyHotkeysToNodes(TreeNodeCollection nodes, Dictionary<string, Keys> hotkeysByPath)
         {
             foreach (TreeNode node in nodes)
             {
-                if (node.Tag is Template template && hotkeys.TryGetValue(node.FullPath, out Keys hotkey))
+                if (node.Tag is Template template && hotkeysByPath.TryGetValue(node.FullPath, out Keys hotkey))
                 {
                     template.Hotkey = hotkey;
 
-                    if (!this.hotkeys.ContainsKey(hotkey))
+                    if (!hotkeys.ContainsKey(hotkey))
                     {
-                        this.hotkeys[hotkey] = template;
+                        hotkeys[hotkey] = template;
                     }
                 }
-                ApplyHotkeysToNodes(node.Nodes, hotkeys);
+                ApplyHotkeysToNodes(node.Nodes, hotkeysByPath);
             }
         }
 

@@ -46,18 +46,18 @@ namespace EasyPaste
         {
             try
             {
-                string updatedExePath = Path.Combine(targetDir, "EasyPaste.exe");
-                string backupExePath = updatedExePath + ".tmp";
+                string exePath = Path.Combine(targetDir, "EasyPaste.exe");
+                string updatedExePath = exePath + ".tmp";
 
                 if (File.Exists(backupPath))
                 {
                     File.Delete(backupPath);
                 }
 
-                File.Move(updatedExePath, backupPath);
-                File.Move(backupExePath, updatedExePath);
+                File.Move(exePath, backupPath);
+                File.Move(updatedExePath, exePath);
 
-                Process.Start(updatedExePath);
+                Process.Start(exePath);
             }
             catch (Exception ex)
             {

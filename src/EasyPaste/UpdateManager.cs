@@ -189,8 +189,8 @@ namespace EasyPaste
 
             foreach (FileInfo fi in source.GetFiles())
             {
-                string copySourceFile = Path.Combine(target.FullName, fi.Name + ".tmp");
-                fi.CopyTo(copySourceFile, true);
+                string targetFilePath = Path.Combine(target.FullName, fi.Name + ".tmp");
+                fi.CopyTo(targetFilePath, true);
             }
 
             foreach (DirectoryInfo diSourceSubDir in source.GetDirectories())
