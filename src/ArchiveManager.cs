@@ -24,8 +24,7 @@ public class ArchiveManager
         {
             if (selectionForm.ShowDialog() == DialogResult.OK)
             {
-                var selectedItems = selectionForm.SelectedItems;
-                SaveArchive(selectedItems);
+                SaveArchive(selectionForm.SelectedItems);
             }
         }
     }
@@ -40,8 +39,7 @@ public class ArchiveManager
 
             if (saveFileDialog.ShowDialog() == DialogResult.OK)
             {
-                var archivePath = saveFileDialog.FileName;
-                CreateArchive(selectedItems, archivePath);
+                CreateArchive(selectedItems, saveFileDialog.FileName);
             }
         }
     }

@@ -58,8 +58,7 @@ public class DataManager
 
         foreach (var folder in Data.Folders.OrderBy(f => f.Index))
         {
-            var folderNode = CreateTreeNode(folder);
-            allNodes.Add(folderNode);
+            allNodes.Add(CreateTreeNode(folder));
         }
 
         foreach (var template in Data.Templates.OrderBy(t => t.Index))

@@ -68,23 +68,20 @@ public class SelectionForm : Form
 
     private Icon IconFromImage(Image img)
     {
-        var ms = new Bitmap(img);
-        return Icon.FromHandle(ms.GetHicon());
+        return Icon.FromHandle(new Bitmap(img).GetHicon());
     }
 
     private void PopulateTreeView()
     {
         foreach (var folder in data.Folders)
         {
-            var node = CreateTreeNode(folder);
-            treeView.Nodes.Add(node);
+            treeView.Nodes.Add(CreateTreeNode(folder));
         }
 
         // Top-level templates are added after all folders, so they always list below them.
         foreach (var template in data.Templates)
         {
-            var templateNode = new TreeNode(template.Name) { Tag = template };
-            treeView.Nodes.Add(templateNode);
+            treeView.Nodes.Add(new TreeNode(template.Name) { Tag = template });
         }
     }
 
@@ -94,14 +91,12 @@ public class SelectionForm : Form
 
         foreach (var subFolder in folder.SubFolders)
         {
-            var subNode = CreateTreeNode(subFolder);
-            node.Nodes.Add(subNode);
+            node.Nodes.Add(CreateTreeNode(subFolder));
         }
 
         foreach (var template in folder.Templates)
         {
-            var templateNode = new TreeNode(template.Name) { Tag = template };
-            node.Nodes.Add(templateNode);
+            node.Nodes.Add(new TreeNode(template.Name) { Tag = template });
         }
 
         return node;

@@ -168,8 +168,7 @@ namespace EasyPaste
                 // Runs for both kinds, so a Tag that is neither Template nor Folder is dropped
                 // without being restored.
                 recycleBinManager.RemoveFromRecycleBin(item);
-                Panel panel = button.Parent as Panel;
-                this.Controls.Remove(panel);
+                this.Controls.Remove(button.Parent);
                 UpdateRecycleBinUI();
             }
         }

@@ -32,8 +32,7 @@ namespace EasyPaste
         /// </summary>
         private static System.Drawing.Icon IconFromImage(System.Drawing.Image img)
         {
-            System.Drawing.Bitmap bmp = new System.Drawing.Bitmap(img);
-            return System.Drawing.Icon.FromHandle(bmp.GetHicon());
+            return System.Drawing.Icon.FromHandle(new System.Drawing.Bitmap(img).GetHicon());
         }
     }
 }

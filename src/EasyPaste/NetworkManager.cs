@@ -86,13 +86,12 @@ namespace EasyPaste
 
             if (connectionSettings.ProxyEnabled && !string.IsNullOrEmpty(connectionSettings.ProxyAddress))
             {
-                var proxy = new WebProxy
+                handler.Proxy = new WebProxy
                 {
                     Address = new Uri(connectionSettings.ProxyAddress),
                     BypassProxyOnLocal = false,
                     UseDefaultCredentials = true
                 };
-                handler.Proxy = proxy;
                 handler.UseProxy = true;
             }
             return handler;

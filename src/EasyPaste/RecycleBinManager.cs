@@ -25,13 +25,11 @@ namespace EasyPaste
 
         public void AddToRecycleBin(string name, object tag)
         {
-            RecycleBinItem recycleBinItem = new RecycleBinItem
+            recycleBinItems.Add(new RecycleBinItem
             {
                 Name = name,
                 Tag = tag
-            };
-
-            recycleBinItems.Add(recycleBinItem);
+            });
 
             UpdateTrashButtonState();
         }

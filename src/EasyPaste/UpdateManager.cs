@@ -54,8 +54,7 @@ namespace EasyPaste
                         throw new Exception("Invalid content type");
                     }
 
-                    string latestVersion = await response.Content.ReadAsStringAsync();
-                    latestVersion = latestVersion.Trim();
+                    string latestVersion = (await response.Content.ReadAsStringAsync()).Trim();
 
                     if (IsNewerVersion(currentVersion, latestVersion))
                     {
